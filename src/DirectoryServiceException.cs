@@ -1,0 +1,12 @@
+using System;
+
+namespace Obrotro.DirectoryServices
+{
+    public class DirectoryServiceException : Exception
+    {
+        public DirectoryServiceException(string message)
+            : base(message)
+        {
+        }
+    }
+}

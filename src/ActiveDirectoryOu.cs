@@ -111,9 +111,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
         private ActiveDirectoryObject CreateDirectoryObject(DirectoryEntry entry)
         {
-            // The child entry is disposed once the wrapper is built from its name and this OU's
-            // Cn.
-            return DoWithDispose(entry, c => Factory.Create(c.Name, Cn, null));
+            // The child entry is disposed once the wrapper is built from its distinguished name
+            // (its Path without the LDAP prefix) and this OU's Cn.
+            return DoWithDispose(entry, c => Factory.Create(c.Path.Substring(ActiveDirectoryService.prefixOfLdap.Length), Cn, null));
         }
     }
 }

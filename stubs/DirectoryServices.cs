@@ -93,7 +93,7 @@ namespace System.DirectoryServices
             {
                 var dn = this.Record.Dn;
                 return InMemoryDirectory.Records
-                    .Where(r => string.Equals(InMemoryDirectory.Parent(r.Dn), dn, StringComparison.OrdinalIgnoreCase))
+                    .Where(r => InMemoryDirectory.InScope(r.Dn, dn, SearchScope.OneLevel))
                     .Select(r => new DirectoryEntry(InMemoryDirectory.Prefix + r.Dn))
                     .ToList();
             }

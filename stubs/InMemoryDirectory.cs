@@ -61,7 +61,12 @@ namespace System.DirectoryServices
 
         public static DirectoryRecord Find(string dn)
         {
-            return Records.FirstOrDefault(r => string.Equals(r.Dn, dn, StringComparison.OrdinalIgnoreCase));
+            return Records.FirstOrDefault(r => SameDn(r.Dn, dn));
+        }
+
+        public static bool SameDn(string dn, string other)
+        {
+            return string.Equals(dn, other, StringComparison.OrdinalIgnoreCase);
         }
 
         public static string[] SplitDn(string dn)
@@ -149,16 +154,16 @@ namespace System.DirectoryServices
             return Records.Where(r => InScope(r.Dn, root.Dn, scope) && DomainOf(r) == domain && match(r)).ToList();
         }
 
-        private static bool InScope(string dn, string baseDn, SearchScope scope)
+        public static bool InScope(string dn, string baseDn, SearchScope scope)
         {
             switch (scope)
             {
                 case SearchScope.Base:
-                    return string.Equals(dn, baseDn, StringComparison.OrdinalIgnoreCase);
+                    return SameDn(dn, baseDn);
                 case SearchScope.OneLevel:
-                    return string.Equals(Parent(dn), baseDn, StringComparison.OrdinalIgnoreCase);
+                    return SameDn(Parent(dn), baseDn);
                 default:
-                    return string.Equals(dn, baseDn, StringComparison.OrdinalIgnoreCase)
+                    return SameDn(dn, baseDn)
                         || dn.EndsWith("," + baseDn, StringComparison.OrdinalIgnoreCase);
             }
         }
@@ -302,7 +307,7 @@ namespace System.DirectoryServices
             {
                 foreach (string member in group.Values("member"))
                 {
-                    loaded.FirstOrDefault(r => string.Equals(r.Dn, member, StringComparison.OrdinalIgnoreCase))?.Add("memberOf", group.Dn);
+                    loaded.FirstOrDefault(r => SameDn(r.Dn, member))?.Add("memberOf", group.Dn);
                 }
             }
 

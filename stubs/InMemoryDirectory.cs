@@ -83,7 +83,13 @@ namespace System.DirectoryServices
         /// <summary>DC=corp,DC=example is corp.example.</summary>
         public static string DnsName(DirectoryRecord domain)
         {
-            return string.Join(".", SplitDn(domain.Dn).Select(part => part.Substring(part.IndexOf('=') + 1)));
+            return string.Join(".", SplitDn(domain.Dn).Select(RdnValue));
+        }
+
+        /// <summary>CN=Alice is Alice.</summary>
+        private static string RdnValue(string rdn)
+        {
+            return rdn.Substring(rdn.IndexOf('=') + 1);
         }
 
         /// <summary>The nearest domainDNS entry at or above the record.</summary>
@@ -280,9 +286,14 @@ namespace System.DirectoryServices
             foreach (var line in File.ReadAllLines(file))
             {
                 var colon = line.IndexOf(':');
-                if (line.Trim().Length == 0 || line.StartsWith("#") || colon < 0)
+                if (line.Trim().Length == 0)
                 {
-                    current = line.Trim().Length == 0 ? null : current;
+                    current = null;
+                    continue;
+                }
+
+                if (line.StartsWith("#") || colon < 0)
+                {
                     continue;
                 }
 
@@ -293,8 +304,7 @@ namespace System.DirectoryServices
                 {
                     current = new DirectoryRecord(value);
                     current.Add("distinguishedName", value);
-                    var rdn = SplitDn(value)[0];
-                    current.Add("name", rdn.Substring(rdn.IndexOf('=') + 1));
+                    current.Add("name", RdnValue(SplitDn(value)[0]));
                     loaded.Add(current);
                 }
                 else

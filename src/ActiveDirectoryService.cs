@@ -408,8 +408,13 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             {
                 if (currentpath.StartsWith(prefixOfLdap, StringComparison.OrdinalIgnoreCase))
                 {
-                    // Cut the ldap:// from the path
+                    // Cut the ldap:// and a server name before the distinguished name from the path
                     currentpath = currentpath.Substring(7);
+                    Int32 slash = currentpath.IndexOf('/');
+                    if (slash >= 0 && slash < currentpath.IndexOf('='))
+                    {
+                        currentpath = currentpath.Substring(slash + 1);
+                    }
                 }
                 else
                 {

@@ -116,9 +116,10 @@ namespace System.DirectoryServices
 
     public class SearchResult
     {
-        internal SearchResult(DirectoryRecord record, IEnumerable<string> propertiesToLoad)
+        /// <summary>A result of a search rooted at a named server carries that server in its path.</summary>
+        internal SearchResult(DirectoryRecord record, string server, IEnumerable<string> propertiesToLoad)
         {
-            this.Path = InMemoryDirectory.Prefix + record.Dn;
+            this.Path = InMemoryDirectory.Prefix + (server == null ? string.Empty : server + "/") + record.Dn;
             this.Properties = new PropertyCollection(record, propertiesToLoad.Any() ? propertiesToLoad : record.Attributes.Keys);
         }
 
@@ -178,7 +179,7 @@ namespace System.DirectoryServices
             var names = this.PropertiesToLoad.Cast<string>().Distinct().ToList();
             return new SearchResultCollection(InMemoryDirectory.Search(this.searchRoot.Record, this.Filter, this.SearchScope)
                 .Take(this.SizeLimit > 0 ? this.SizeLimit : int.MaxValue)
-                .Select(record => new SearchResult(record, names))
+                .Select(record => new SearchResult(record, InMemoryDirectory.Server(this.searchRoot.Path), names))
                 .ToList());
         }
 

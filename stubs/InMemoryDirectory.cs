@@ -51,12 +51,24 @@ namespace System.DirectoryServices
 
         public static List<DirectoryRecord> Records => records.Value;
 
-        /// <summary>"LDAP://DN" names that DN; "LDAP://corp.example" the domain DC=corp,DC=example.</summary>
+        /// <summary>
+        /// "LDAP://DN" names that DN; "LDAP://corp.example" the domain DC=corp,DC=example, and
+        /// "LDAP://corp.example/DN" that DN on the server of corp.example.
+        /// </summary>
         public static DirectoryRecord Bind(string path)
         {
+            var server = Server(path);
             var name = path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(Prefix.Length) : path;
+            name = server == null || name == server ? name : name.Substring(server.Length + 1);
             var dn = name.Contains("=") ? name : string.Join(",", name.Split('.').Select(part => "DC=" + part));
             return Find(dn) ?? throw new COMException("There is no such object on the server: " + path);
+        }
+
+        /// <summary>The server that a path names before its DN, as corp.example in "LDAP://corp.example/DN", else null.</summary>
+        public static string Server(string path)
+        {
+            var server = (path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(Prefix.Length) : path).Split('/')[0];
+            return server.Contains("=") ? null : server;
         }
 
         public static DirectoryRecord Find(string dn)

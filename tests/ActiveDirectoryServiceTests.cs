@@ -87,6 +87,7 @@ public class ActiveDirectoryServiceTests : IDisposable
 
         Assert.Equal(new[] { "Alice", "Bob", "WS01" }, Names(Find(service, "(objectClass=user)", "corp.example")));
         Assert.Equal(new[] { "Carol" }, Names(Find(service, "(objectClass=user)", "emea.corp.example")));
+        Assert.Equal(Alice, Find(service, "(name=Alice)", "corp.example").Single().Id);
         Assert.Throws<ArgumentNullException>(() => new ActiveDirectorySearchRequest(" "));
     }
 

@@ -177,7 +177,12 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                                     result.Properties["objectClass"].Cast<string>().ToArray()
                                     );
 
-                        toListreference.Add(ao);
+                        // A search that outlives its timeout still adds here while the caller
+                        // copies this list, so both sides lock it.
+                        lock (toListreference)
+                        {
+                            toListreference.Add(ao);
+                        }
                     }
                     sr.Dispose();
                 }
@@ -208,7 +213,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                     {
                         // Only results that carry distinguishedName can be added. A missing value
                         // throws and ends this searcher's loop.
-                        toListreference.Add((String) result.Properties["distinguishedName"][0]);
+                        lock (toListreference)
+                        {
+                            toListreference.Add((String) result.Properties["distinguishedName"][0]);
+                        }
                     }
                     sr.Dispose();
                 }
@@ -276,7 +284,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                     for (Int32 m = 0; m < domainsTmpCount; m++)
                     {
-                        toListreference.AddRange(domainsTmp[m]);
+                        lock (domainsTmp[m])
+                        {
+                            toListreference.AddRange(domainsTmp[m]);
+                        }
                     }
                 }
 
@@ -359,7 +370,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                     for (Int32 m = 0; m < domainsTmpCount; m++)
                     {
-                        toListreference.AddRange(domainsTmp[m]);
+                        lock (domainsTmp[m])
+                        {
+                            toListreference.AddRange(domainsTmp[m]);
+                        }
                     }
                 }
 
@@ -695,10 +709,15 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                     List<Task> domaintasks = new List<Task>();
 
-                    foreach (var domain in DomainsRetvalue)
+                    // A first-phase task that timed out may still add to the list, so it is read
+                    // under the same lock.
+                    lock (DomainsRetvalue)
                     {
-                        domaintasks.Add(Task.WhenAny(Task.Run(() => DiscoverDirectorySearchers(domain, DirectorySearchersRetvalue), cts.Token), 
-                            Task.Delay(_ADsearchtimeout)));
+                        foreach (var domain in DomainsRetvalue)
+                        {
+                            domaintasks.Add(Task.WhenAny(Task.Run(() => DiscoverDirectorySearchers(domain, DirectorySearchersRetvalue), cts.Token), 
+                                Task.Delay(_ADsearchtimeout)));
+                        }
                     }
 
                     t2 = Task.WhenAll(domaintasks.ToArray());
@@ -744,7 +763,11 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                   // No room for exception
             }
 
-            return DirectorySearchersRetvalue;
+            // Searchers of tasks that timed out may still be added, so the caller gets a copy.
+            lock (DirectorySearchersRetvalue)
+            {
+                return DirectorySearchersRetvalue.ToList();
+            }
         }
 
         private static IList<DirectorySearcher> DiscoverNeighborForests()

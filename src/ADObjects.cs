@@ -19,7 +19,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
         Group = 0x2,
         Computer = 0x4,
         OrganizationalUnit = 0x8,
-        ADSearchTimeout = 0x16,
+        ADSearchTimeout = 0x10,
         FMANonDomainJoined = 0x1000,
         MachineCatalog = 0x100
     }

@@ -28,13 +28,15 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
         {
             try
             {
-                var entry = new DirectoryEntry("LDAP://" + path);
-                // When classes is null, they are read from the bound entry; any failure here,
-                // including an unmatched class set, ends in a null result.
-                var type = GetSchemaTypeFromClasses(classes ?? entry.Properties["objectClass"].Cast<string>().ToArray());
-                // Only the four registered types can come back from the class lookup, so this
-                // index does not miss.
-                return _sd[type](path, domain);
+                using (var entry = new DirectoryEntry("LDAP://" + path))
+                {
+                    // When classes is null, they are read from the bound entry; any failure here,
+                    // including an unmatched class set, ends in a null result.
+                    var type = GetSchemaTypeFromClasses(classes ?? entry.Properties["objectClass"].Cast<string>().ToArray());
+                    // Only the four registered types can come back from the class lookup, so this
+                    // index does not miss.
+                    return _sd[type](path, domain);
+                }
             }
             catch (Exception)
             {

@@ -516,6 +516,15 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
         protected override void Dispose(Boolean disposing)
         {
+            // Releases the cached searchers and their entries, unless web apps turned it off.
+            if (disposing && _releaserunmanagedres)
+            {
+                foreach (var searcher in directorySearchers.Concat(domainSearchers.Values))
+                {
+                    searcher.SearchRoot.Dispose();
+                    searcher.Dispose();
+                }
+            }
         }
 
         private static DirectorySearcher DiscoverDirectorySearcher(DirectoryEntry entry)
@@ -634,6 +643,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                     {
                         directorysearchers.Add(rootDir);
                     }
+                    forest.Dispose();
                 }
                 catch (Exception e)
                 {                
@@ -778,7 +788,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             String ForestName = null;
             try
             {
-                ForestName = Forest.GetCurrentForest().Name;
+                ForestName = Forest.GetCurrentForest().DoAndDispose(x => x.Name).First();
 
                 // Only trusts with a non-empty target name are kept. Their targets are treated as
                 // forest names in discovery.
@@ -840,7 +850,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             String ForestName = null;
             try
             {
-                ForestName = Forest.GetCurrentForest().Name;
+                ForestName = Forest.GetCurrentForest().DoAndDispose(x => x.Name).First();
 
                 // A failure here is ignored. The current forest name, if it was read, is still
                 // added below.

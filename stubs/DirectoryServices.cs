@@ -165,6 +165,8 @@ namespace System.DirectoryServices
 
         public string Filter { get; set; }
 
+        public DirectoryEntry SearchRoot => this.searchRoot;
+
         public SearchScope SearchScope { get; set; } = SearchScope.Subtree;
 
         public StringCollection PropertiesToLoad { get; } = new StringCollection();

@@ -505,9 +505,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             // is 5000 ms.
             if (!t.Wait(_ADsearchtimeout > 5000 ? _ADsearchtimeout : 5000))
             {
-                // On timeout this returns null, not an empty list, and the search keeps running in
-                // the background.
-                return null;
+                // On timeout this returns an empty list, as a failed search does, and the search
+                // keeps running in the background.
+                return new List<ActiveDirectoryObject>();
             }
 
             return t.Result;

@@ -179,9 +179,10 @@ namespace System.DirectoryServices
         public SearchResultCollection FindAll()
         {
             var names = this.PropertiesToLoad.Cast<string>().Distinct().ToList();
+            var server = InMemoryDirectory.Server(this.searchRoot.Path);
             return new SearchResultCollection(InMemoryDirectory.Search(this.searchRoot.Record, this.Filter, this.SearchScope)
                 .Take(this.SizeLimit > 0 ? this.SizeLimit : int.MaxValue)
-                .Select(record => new SearchResult(record, InMemoryDirectory.Server(this.searchRoot.Path), names))
+                .Select(record => new SearchResult(record, server, names))
                 .ToList());
         }
 

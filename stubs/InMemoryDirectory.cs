@@ -58,7 +58,7 @@ namespace System.DirectoryServices
         public static DirectoryRecord Bind(string path)
         {
             var server = Server(path);
-            var name = path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(Prefix.Length) : path;
+            var name = WithoutPrefix(path);
             name = server == null || name == server ? name : name.Substring(server.Length + 1);
             var dn = name.Contains("=") ? name : string.Join(",", name.Split('.').Select(part => "DC=" + part));
             return Find(dn) ?? throw new COMException("There is no such object on the server: " + path);
@@ -67,8 +67,13 @@ namespace System.DirectoryServices
         /// <summary>The server that a path names before its DN, as corp.example in "LDAP://corp.example/DN", else null.</summary>
         public static string Server(string path)
         {
-            var server = (path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(Prefix.Length) : path).Split('/')[0];
+            var server = WithoutPrefix(path).Split('/')[0];
             return server.Contains("=") ? null : server;
+        }
+
+        private static string WithoutPrefix(string path)
+        {
+            return path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(Prefix.Length) : path;
         }
 
         public static DirectoryRecord Find(string dn)

@@ -184,7 +184,6 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                             toListreference.Add(ao);
                         }
                     }
-                    sr.Dispose();
                 }
             }
             catch (Exception exc)
@@ -218,7 +217,6 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                             toListreference.Add((String) result.Properties["distinguishedName"][0]);
                         }
                     }
-                    sr.Dispose();
                 }
             }
             catch (Exception exc)
@@ -351,8 +349,6 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                     domainsTmp[k] = new List<String>();
                 }
 
-                Int32 ADsearchtimeout = _ADsearchtimeout;
-
                 if (domainsTmpCount > 0)
                 {
                     Int32 domainIndex = 0;
@@ -362,7 +358,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         // Same per-searcher timeout pattern as SearchTrustedDomains, but always
                         // with _ADsearchtimeout. There is no extended timeout for any filter.
                         tasklist.Add(Task.WhenAny(Task.Run(() => DirectorySearcherFindAllToList(searchString, searcher, domainResult)),
-                            Task.Delay(ADsearchtimeout)));
+                            Task.Delay(_ADsearchtimeout)));
                     }
 
                     whenAllTask = Task.WhenAll(tasklist.ToArray());
@@ -423,7 +419,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                 if (currentpath.StartsWith(prefixOfLdap, StringComparison.OrdinalIgnoreCase))
                 {
                     // Cut the ldap:// and a server name before the distinguished name from the path
-                    currentpath = currentpath.Substring(7);
+                    currentpath = currentpath.Substring(prefixOfLdap.Length);
                     Int32 slash = currentpath.IndexOf('/');
                     if (slash >= 0 && slash < currentpath.IndexOf('='))
                     {
@@ -487,7 +483,6 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                             toListreference.Add(ao);
                         }
-                        results.Dispose();
                     }
                 }
                 catch (Exception exc)
@@ -655,7 +650,6 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         domains.AddRange(forest.DoAndDispose(x => x.Domains.Cast<Domain>())
                            .SelectMany(x => x)
                            .Where(x => !String.IsNullOrWhiteSpace(x.Name))
-                           .Select(x => x)
                            .ToList());
                     }
                     if (_debug)
@@ -970,10 +964,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         String objAsCn;
                         foreach(var obj in FoundOUs)
                         {
-                            objAsCn = fullpath; // Duplicate fullpath
                             // Backslashes become forward slashes before comparing, so "a\b"
                             // matches a Cn of "a/b". The match is exact and case-sensitive.
-                            objAsCn = objAsCn.Replace('\\', '/');
+                            objAsCn = fullpath.Replace('\\', '/');
                             if (obj.Cn.Equals(objAsCn))
                             {
                                 SelectedOu = new Tuple<String, String>(obj.Guid.ToString(), obj.Name);

@@ -3,10 +3,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
     public sealed class ActiveDirectoryComputer : ActiveDirectoryLeaf
     {
         internal ActiveDirectoryComputer(string id,
-                                         string user,
+                                         string cn,
                                          ActiveDirectoryObjectFactory factory)
             : base(id,
-                   user,
+                   cn,
                    factory)
         {
         }

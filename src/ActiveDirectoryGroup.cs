@@ -8,10 +8,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
     public sealed class ActiveDirectoryGroup : ActiveDirectoryLeaf
     {
         internal ActiveDirectoryGroup(string id,
-                                      string user,
+                                      string cn,
                                       ActiveDirectoryObjectFactory factory)
             : base(id,
-                   user,
+                   cn,
                    factory)
         {
         }

@@ -12,10 +12,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
         /// Constructor.
         /// </summary>
         internal ActiveDirectoryLeaf(string id,
-                                     string user,
+                                     string cn,
                                      ActiveDirectoryObjectFactory factory)
             : base(id,
-                   user,
+                   cn,
                    factory)
         {
         }

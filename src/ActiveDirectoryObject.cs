@@ -9,7 +9,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
     {
         // The primary name of the object in AD.
         private readonly string id = null;
-        private readonly string ownerDomainName = null;
+        private readonly string cn = null;
         private readonly ILogger logger = null;
         internal abstract bool HasMember(ActiveDirectoryUser user,
                                          DirectoryServiceLevel level);
@@ -21,7 +21,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                                          DirectoryServiceLevel level);
 
         internal ActiveDirectoryObject(string id,
-                                       string ownerDomainName,
+                                       string cn,
                                        ActiveDirectoryObjectFactory factory)
         {
             if (string.IsNullOrWhiteSpace(id))
@@ -35,7 +35,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             }
 
             this.id = id;
-            this.ownerDomainName = ownerDomainName;
+            this.cn = cn;
             this.Factory = factory;
         }
 
@@ -43,7 +43,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
         {
             get
             {
-                return this.ownerDomainName;
+                return this.cn;
             }
         }
 

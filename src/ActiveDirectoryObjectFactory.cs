@@ -24,7 +24,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                   };
         }
 
-        public ActiveDirectoryObject Create(string path, string domain, string[] classes)
+        public ActiveDirectoryObject Create(string path, string cn, string[] classes)
         {
             try
             {
@@ -35,7 +35,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                     var type = GetSchemaTypeFromClasses(classes ?? entry.Properties["objectClass"].Cast<string>().ToArray());
                     // Only the four registered types can come back from the class lookup, so this
                     // index does not miss.
-                    return _sd[type](path, domain);
+                    return _sd[type](path, cn);
                 }
             }
             catch (Exception)
@@ -73,24 +73,24 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             throw new DirectoryServiceException("Failed to identify entry type by object classes: " + string.Join(",", classes));
         }
 
-        private ActiveDirectoryObject CreateUser(string path, string domain)
+        private ActiveDirectoryObject CreateUser(string path, string cn)
         {
-            return new ActiveDirectoryUser(path, domain, this);
+            return new ActiveDirectoryUser(path, cn, this);
         }
 
-        private ActiveDirectoryObject CreateComputer(string path, string domain)
+        private ActiveDirectoryObject CreateComputer(string path, string cn)
         {
-            return new ActiveDirectoryComputer(path, domain, this);
+            return new ActiveDirectoryComputer(path, cn, this);
         }
 
-        private ActiveDirectoryObject CreateGroup(string path, string domain)
+        private ActiveDirectoryObject CreateGroup(string path, string cn)
         {
-            return new ActiveDirectoryGroup(path, domain, this);
+            return new ActiveDirectoryGroup(path, cn, this);
         }
 
-        private ActiveDirectoryObject CreateOu(string path, string domain)
+        private ActiveDirectoryObject CreateOu(string path, string cn)
         {
-            return new ActiveDirectoryOu(path, domain, this);
+            return new ActiveDirectoryOu(path, cn, this);
         }
     }
 }

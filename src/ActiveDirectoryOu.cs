@@ -8,8 +8,8 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
     public sealed class ActiveDirectoryOu :
         ActiveDirectoryObject
     {
-        internal ActiveDirectoryOu(string path, string domain, ActiveDirectoryObjectFactory factory)
-            : base(path, domain, factory)
+        internal ActiveDirectoryOu(string path, string cn, ActiveDirectoryObjectFactory factory)
+            : base(path, cn, factory)
         {
         }
 

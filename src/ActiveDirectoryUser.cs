@@ -5,8 +5,8 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 {
     public sealed class ActiveDirectoryUser : ActiveDirectoryLeaf
     {
-        internal ActiveDirectoryUser(string name, string distinguishedName, ActiveDirectoryObjectFactory factory)
-            : base(name, distinguishedName, factory)
+        internal ActiveDirectoryUser(string id, string cn, ActiveDirectoryObjectFactory factory)
+            : base(id, cn, factory)
         {
 
         }

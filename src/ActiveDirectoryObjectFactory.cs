@@ -11,11 +11,11 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
     /// </summary>
     internal sealed class ActiveDirectoryObjectFactory
     {
-        private readonly IDictionary<Type, Func<string, string, ActiveDirectoryObject>> _sd;
+        private readonly IDictionary<Type, Func<string, string, ActiveDirectoryObject>> _creators;
 
         public ActiveDirectoryObjectFactory()
         {
-            _sd = new Dictionary<Type, Func<string, string, ActiveDirectoryObject>>
+            _creators = new Dictionary<Type, Func<string, string, ActiveDirectoryObject>>
                   {
                       { typeof (ActiveDirectoryUser), CreateUser},
                       { typeof (ActiveDirectoryComputer), CreateComputer},
@@ -35,7 +35,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                     var type = GetSchemaTypeFromClasses(classes ?? entry.Properties["objectClass"].Cast<string>().ToArray());
                     // Only the four registered types can come back from the class lookup, so this
                     // index does not miss.
-                    return _sd[type](path, cn);
+                    return _creators[type](path, cn);
                 }
             }
             catch (Exception)

@@ -438,7 +438,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             return currentpath;
         }
 
-        private IEnumerable<ActiveDirectoryObject> SearchSpecificDomain(ActiveDirectorySearchRequest adsobj)
+        private IEnumerable<ActiveDirectoryObject> SearchSpecificDomain(ActiveDirectorySearchRequest request)
         {
             Task<List<ActiveDirectoryObject>> t = Task<List<ActiveDirectoryObject>>.Factory.StartNew(() =>
             {
@@ -448,9 +448,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                 {                   
                     // Searchers are cached by the exact domain string from the request. Names that
                     // differ only in spelling or case each get their own searcher.
-                    if (!domainSearchers.TryGetValue(adsobj.Domain, out DirectorySearcher ds))
+                    if (!domainSearchers.TryGetValue(request.Domain, out DirectorySearcher ds))
                     {
-                        ds = DiscoverDirectorySearcher(new DirectoryEntry(prefixOfLdap + adsobj.Domain));
+                        ds = DiscoverDirectorySearcher(new DirectoryEntry(prefixOfLdap + request.Domain));
                         // Loads the same three properties the object factory reads below.
                         ds.PropertiesToLoad.Add("distinguishedName");
                         ds.PropertiesToLoad.Add("name");
@@ -459,10 +459,10 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         // result, not just the server's default page.
                         ds.SizeLimit = int.MaxValue;
                         ds.PageSize = Int32.MaxValue;
-                        domainSearchers.Add(adsobj.Domain, ds);
+                        domainSearchers.Add(request.Domain, ds);
                     }
 
-                    ds.Filter = adsobj.Query;
+                    ds.Filter = request.Query;
 
 
                     // The run is bounded by the Wait below, not by a per-searcher Delay.
@@ -471,7 +471,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         var l = results.Cast<SearchResult>();
                         if (l.Count() > 1000 && _debug)
                         {
-                            _logger.AddWarning(MiscUtils.GetCodePath(), $"Searchlimit exceeded in specific domain result, got {l.Count()} objects from specific domain {adsobj.Domain} query '{adsobj.Query}'");
+                            _logger.AddWarning(MiscUtils.GetCodePath(), $"Searchlimit exceeded in specific domain result, got {l.Count()} objects from specific domain {request.Domain} query '{request.Query}'");
                         }
                         foreach (var result in l)
                         {
@@ -489,7 +489,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                 {
                     if (_debug)
                     {
-                        _logger.AddWarning(MiscUtils.GetCodePath(), $"Exception({exc.Message}) occured in SearchSpecificDomain. Searched domain={adsobj.Domain}. Query was '{adsobj.Query}'. Make sure that query is valid");
+                        _logger.AddWarning(MiscUtils.GetCodePath(), $"Exception({exc.Message}) occured in SearchSpecificDomain. Searched domain={request.Domain}. Query was '{request.Query}'. Make sure that query is valid");
                     }
                 }
                 return toListreference;               
@@ -545,12 +545,12 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
         private static IEnumerable<DirectorySearcher> DiscoverDirectorySearchers(Forest forest)
         {
-            List<DirectorySearcher> domains = new List<DirectorySearcher>();
+            List<DirectorySearcher> searchers = new List<DirectorySearcher>();
             try
             {
                 // Every domain of the forest gets its own searcher, and entries with an empty path
                 // are skipped. Any failure gives an empty list, not a partial one.
-                domains = forest.DoAndDispose(x => x.Domains.Cast<Domain>())
+                searchers = forest.DoAndDispose(x => x.Domains.Cast<Domain>())
                    .SelectMany(x => x)
                    .AsParallel()
                    .DoAndDispose<Domain, DirectoryEntry>(x => x.GetDirectoryEntry())
@@ -566,11 +566,11 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                 }
             }
             
-            return domains;
+            return searchers;
             
         }
 
-        private static void DiscoverDirectorySearchers(Domain domain, List<DirectorySearcher> domains)
+        private static void DiscoverDirectorySearchers(Domain domain, List<DirectorySearcher> directorysearchers)
         {
             try
             {
@@ -580,9 +580,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                 // Called from parallel tasks that share one list, so adds go under a lock on that
                 // list.
-                lock (domains)
+                lock (directorysearchers)
                 {
-                    domains.AddRange(tmp);
+                    directorysearchers.AddRange(tmp);
                 }
             }
             catch (Exception exc)
@@ -776,7 +776,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
         private static IList<DirectorySearcher> DiscoverNeighborForests()
         {
-            List<DirectorySearcher> domains = new List<DirectorySearcher>();
+            List<DirectorySearcher> searchers = new List<DirectorySearcher>();
             List<String> trustedforests = new List<String>();
 
             String ForestName = null;
@@ -791,7 +791,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                 .Where(x => !String.IsNullOrWhiteSpace(x.TargetName)).Select(x => x.TargetName).ToList();
 
                 var rootDir = new DirectorySearcher(new DirectoryEntry(string.Format(LdapPrefixSearchpath, ForestName)));
-                domains.Add(rootDir);
+                searchers.Add(rootDir);
 
             }
             catch (Exception)
@@ -809,7 +809,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             {
                 // Blocks until both discovery phases have finished or timed out. On failure, only
                 // the current forest's searcher may be kept.
-                domains.AddRange(DiscoverForestsDirectorySearchersMultithreaded(trustedforests).Result);
+                searchers.AddRange(DiscoverForestsDirectorySearchersMultithreaded(trustedforests).Result);
             }
             catch(Exception e1)
             {
@@ -820,25 +820,25 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             }
 
             // Activate virtual searchResultPagination
-            if (domains.Count() > 0)
+            if (searchers.Count() > 0)
             {
                 // These settings apply to every discovered searcher, so results carry the
                 // properties that FindDistinguishedName and the object factory need.
-                foreach (var domain in domains)
+                foreach (var searcher in searchers)
                 {
-                    domain.PropertiesToLoad.Add("distinguishedName");
-                    domain.PropertiesToLoad.Add("name");
-                    domain.PropertiesToLoad.Add("objectClass");
-                    domain.SizeLimit = int.MaxValue;
-                    domain.PageSize = Int32.MaxValue;
+                    searcher.PropertiesToLoad.Add("distinguishedName");
+                    searcher.PropertiesToLoad.Add("name");
+                    searcher.PropertiesToLoad.Add("objectClass");
+                    searcher.SizeLimit = int.MaxValue;
+                    searcher.PageSize = Int32.MaxValue;
                 }
             }
-            return domains;
+            return searchers;
         }
 
-        private static IList<DirectorySearcher> DiscoverNeighborForests(IList<String> configuredForestBlacklist, Int32 timeoutPr)
+        private static IList<DirectorySearcher> DiscoverNeighborForests(IList<String> configuredForestBlacklist, Int32 blacklistTimeInMinutes)
         {
-            List<DirectorySearcher> domains = new List<DirectorySearcher>();
+            List<DirectorySearcher> searchers = new List<DirectorySearcher>();
             List<String> trustedforests = new List<String>();
 
             String ForestName = null;
@@ -868,9 +868,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
                 ActiveDirectoryDynamicBlacklist instance = ActiveDirectoryDynamicBlacklist.GetInstance();
 
-                // Blacklist entries older than timeoutPr are dropped, so forests that failed
-                // earlier get tried again.
-                instance.removeOverdueNodeFromBlacklist(timeoutPr);
+                // Blacklist entries older than blacklistTimeInMinutes are dropped, so forests that
+                // failed earlier get tried again.
+                instance.removeOverdueNodeFromBlacklist(blacklistTimeInMinutes);
 
                 // Remove nodes from custom blacklist
                 for(Int32 k = trustedforests.Count -1; k >= 0; k--)
@@ -886,7 +886,7 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
                         }
                 }
 
-                domains.AddRange(DiscoverForestsDirectorySearchersMultithreaded(trustedforests).Result);
+                searchers.AddRange(DiscoverForestsDirectorySearchersMultithreaded(trustedforests).Result);
             }
             catch(Exception e1)
             {
@@ -897,18 +897,18 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             }
 
             // Activate virtual searchResultPagination
-            if (domains.Count() > 0)
+            if (searchers.Count() > 0)
             {
-                foreach (var domain in domains)
+                foreach (var searcher in searchers)
                 {
-                    domain.PropertiesToLoad.Add("distinguishedName");
-                    domain.PropertiesToLoad.Add("name");
-                    domain.PropertiesToLoad.Add("objectClass");
-                    domain.SizeLimit = int.MaxValue;
-                    domain.PageSize = Int32.MaxValue;
+                    searcher.PropertiesToLoad.Add("distinguishedName");
+                    searcher.PropertiesToLoad.Add("name");
+                    searcher.PropertiesToLoad.Add("objectClass");
+                    searcher.SizeLimit = int.MaxValue;
+                    searcher.PageSize = Int32.MaxValue;
                 }
             }
-            return domains;
+            return searchers;
         }
 
         private static T DoAndIgnoreException<T>(Func<T> func, String logmsg)

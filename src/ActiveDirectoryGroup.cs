@@ -50,19 +50,19 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
             switch (level)
             {
                 case DirectoryServiceLevel.Cheapest:
-                    using (var objEntry = this.Bind(obj.Id))
+                    using (var memberEntry = this.Bind(obj.Id))
                     {
-                        return objEntry.Properties.Contains("memberOf")
-                            && objEntry.Properties["memberOf"].Contains(this.Id);
+                        return memberEntry.Properties.Contains("memberOf")
+                            && memberEntry.Properties["memberOf"].Contains(this.Id);
                     }
                 case DirectoryServiceLevel.Expensive:
-                    using (var objEntry = this.Bind(obj.Id))
-                    using (var objectEntry = this.Bind())
+                    using (var memberEntry = this.Bind(obj.Id))
+                    using (var groupEntry = this.Bind())
                     {
-                        objEntry.RefreshCache(new[] { "tokenGroups" });
-                        result = objEntry.Properties["tokenGroups"].Cast<byte[]>()
+                        memberEntry.RefreshCache(new[] { "tokenGroups" });
+                        result = memberEntry.Properties["tokenGroups"].Cast<byte[]>()
                                     .Select(ByteArrayExtensions.ToSid).Contains(
-                                  objectEntry.Properties["objectSid"].Cast<byte[]>()
+                                  groupEntry.Properties["objectSid"].Cast<byte[]>()
                                              .First().ToSid());
                     }
                     break;
@@ -81,9 +81,9 @@ namespace Obrotro.DirectoryServices.ActiveDirectory
 
         protected override IReadOnlyCollection<ActiveDirectoryObject> GetMembersInternal()
         {
-            using (var objectEntry = this.Bind())
+            using (var groupEntry = this.Bind())
             {
-                return objectEntry.Properties["member"].Cast<string>()
+                return groupEntry.Properties["member"].Cast<string>()
                     .Select(this.GetObject).ToArray();
             }
         }
